@@ -28,10 +28,15 @@ namespace copyconffile
                     );
                     directoryInfo.AddAccessRule(rule);
                     // Without rights to change the folder's access list this throws
-                    // UnauthorizedAccessException, which is swallowed so hashing still runs.
+                    // UnauthorizedAccessException, and where the platform has no Windows access
+                    // lists (Mono) GetAccessControl throws PlatformNotSupportedException; both
+                    // are swallowed so hashing still runs.
                     Directory.SetAccessControl(path, directoryInfo);
             }
             catch (UnauthorizedAccessException)
+            {
+            }
+            catch (PlatformNotSupportedException)
             {
             }
         }
