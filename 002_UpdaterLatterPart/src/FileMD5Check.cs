@@ -114,8 +114,8 @@ namespace UpdaterLatterPart
 
         public bool Save()
         {
-            // Overwrites any earlier hash_file.conf; the manifest itself is not in FileDisgest
-            // unless Check ran after a previous save.
+            // Overwrites any earlier hash_file.conf; an earlier manifest is in FileDisgest
+            // unless the caller filtered "hash_file.conf" before Check.
             using (var _sw = File.CreateText(Path.Combine(CheckDirectoty, "hash_file.conf")))
             {
                 string _content = GetJson(FileDisgest);

@@ -25,8 +25,10 @@ namespace UpdaterLatterPart
                 using (Process _process = Process.GetProcessById(_pid) )
                 {
                     // Failure is ignored so the update still goes on when the process has already
-                    // exited.
+                    // exited. Kill returns before the process has ended, so wait until its files
+                    // are released.
                     _process.Kill();
+                    _process.WaitForExit();
                 }
             }
             catch (Exception )
@@ -40,6 +42,7 @@ namespace UpdaterLatterPart
             Console.WriteLine(_file);
             Console.WriteLine(_src_folder);
             FileMD5Check _checker = new FileMD5Check(_src_folder);
+            _checker.AddFilterFile("hash_file.conf");
             _checker.Check();
             _checker.Save();
             // Copies into the parent folder, overwriting same-named files, so the manifest is
