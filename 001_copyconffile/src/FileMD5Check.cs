@@ -85,13 +85,13 @@ namespace copyconffile
         public void AddFilterFile(params string[] files)
         {
 
-            foreach (var fs in files)
+            foreach (var file in files)
             {
                 // Filters are stored as paths combined with CheckDirectoty, so add them after
                 // construction and before Check; a later change of CheckDirectoty leaves them
                 // stale.
-                var pfs = Path.Combine(CheckDirectoty, fs);
-                FilterFiles.Add(pfs);
+                var full_path = Path.Combine(CheckDirectoty, file);
+                FilterFiles.Add(full_path);
             }
         }
 
@@ -104,8 +104,8 @@ namespace copyconffile
         {
             foreach (string dir in dirs)
             {
-                var pfs = Path.Combine(CheckDirectoty, dir);
-                FilterFiles.Add(pfs);
+                var full_path = Path.Combine(CheckDirectoty, dir);
+                FilterFiles.Add(full_path);
             }
         }
 
