@@ -150,8 +150,7 @@ namespace copyconffile
             // "hash_file.conf" so a rerun does not hash the previous list.
             using (var stream = File.CreateText(Path.Combine(CheckDirectoty, "hash_file.conf")))
             {
-                string json_text = GetJson(FileDisgest);
-                stream.Write(json_text);
+                stream.Write(GetJson(FileDisgest));
                 stream.Flush();
                 return true;
             }

@@ -74,8 +74,7 @@ namespace copyconffile
         static void Main(string[] args)
         {
             var p = new Program();
-            var Dir = System.Environment.CurrentDirectory;
-            p.AssignUsersFullControlToFolder(Dir);
+            p.AssignUsersFullControlToFolder(System.Environment.CurrentDirectory);
             // The current directory is both the folder given to users and the folder hashed, so
             // the tool must be started from inside the update package.
             var fm = new FileMD5Check(System.Environment.CurrentDirectory);

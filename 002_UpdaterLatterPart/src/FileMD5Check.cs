@@ -40,8 +40,7 @@ namespace UpdaterLatterPart
         {
             JObject _return_json = new JObject();
             
-            string[] _files = Directory.GetFiles(directory_path);
-            foreach (var file in _files)
+            foreach (var file in Directory.GetFiles(directory_path))
             {
                 string _file = Path.GetFileName(file);
                 // FilterFiles holds full paths built from CheckDirectoty, so this compares the
@@ -56,8 +55,7 @@ namespace UpdaterLatterPart
                     FileDisgest.Add(_disgest);
                 }
             }
-            string[] _dirs = Directory.GetDirectories(directory_path);
-            foreach (var dir in _dirs)
+            foreach (var dir in Directory.GetDirectories(directory_path))
             {
                 if (! this.FilterFiles.Contains(dir) )
                 {
@@ -118,8 +116,7 @@ namespace UpdaterLatterPart
             // unless the caller filtered "hash_file.conf" before Check.
             using (var _sw = File.CreateText(Path.Combine(CheckDirectoty, "hash_file.conf")))
             {
-                string _content = GetJson(FileDisgest);
-                _sw.Write(_content);
+                _sw.Write(GetJson(FileDisgest));
                 _sw.Flush();
                 return true;
             }

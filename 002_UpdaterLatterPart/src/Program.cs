@@ -35,8 +35,7 @@ namespace UpdaterLatterPart
             {}
             // args[1] is the Base64 of a UTF-8 path; the file is deleted before hashing so it
             // stays out of the manifest.
-            byte[] buffer = Convert.FromBase64String(args[1]);
-            string _file = Encoding.UTF8.GetString(buffer);
+            string _file = Encoding.UTF8.GetString(Convert.FromBase64String(args[1]));
             File.Delete(_file);
             string _src_folder = Path.GetDirectoryName(_file);
             Console.WriteLine(_file);
